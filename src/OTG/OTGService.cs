@@ -46,4 +46,206 @@ namespace WPMobileProxy.OTG {
     /// <remarks/>
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
     public delegate void LanguageReplaceStringCompletedEventHandler(object sender, LanguageReplaceStringCompletedEventArgs e);
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Web.Services.WebServiceBindingAttribute(Name="OTGMainSoap", Namespace="http://tempuri.org/")]
+    public partial class OTGMain : System.Web.Services.Protocols.SoapHttpClientProtocol {
+
+        /// <remarks/>
+        public OTGMain() {
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/SynchronizeConfirm", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public void SynchronizeConfirm(string AVersion, string ADevice, string AConfirmationID) {
+            this.Invoke("SynchronizeConfirm", new object[] {
+                        AVersion,
+                        ADevice,
+                        AConfirmationID});
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/Search", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public void Search(string AVersion, string ADevice, string AUserName, string APassword, string ATableSchemaVersion, System.Data.DataSet AInboundDataSet, ref System.Data.DataSet AZoomResult, string AZoomID, string ASearchValue) {
+            object[] results = this.Invoke("Search", new object[] {
+                        AVersion,
+                        ADevice,
+                        AUserName,
+                        APassword,
+                        ATableSchemaVersion,
+                        AInboundDataSet,
+                        AZoomResult,
+                        AZoomID,
+                        ASearchValue});
+            AZoomResult = ((System.Data.DataSet)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/ApprovalSync", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public void ApprovalSync(string AVersion, string ADevice, string AUserName, string APassword, string ATableSchemaVersion, string AConnectionServerID, ref System.Data.DataSet AInboundDataSet, string ACompanyDB, string AType, string AKey) {
+            object[] results = this.Invoke("ApprovalSync", new object[] {
+                        AVersion,
+                        ADevice,
+                        AUserName,
+                        APassword,
+                        ATableSchemaVersion,
+                        AConnectionServerID,
+                        AInboundDataSet,
+                        ACompanyDB,
+                        AType,
+                        AKey});
+            AInboundDataSet = ((System.Data.DataSet)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/Synchronize", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public int Synchronize(string AVersion, string ADevice, string AUserName, string APassword, string ATableSchemaVersion, System.Data.DataSet AInboundDataSet, ref System.Data.DataSet AOutboundDataSet, ref string AAlertMessage, ref string AAlertButtonType, bool AFirstSync, bool ADemoDataInit, bool ADemoMode, string AModules, ref string AButtonLabels, string AReserved1, string AReserved2) {
+            object[] results = this.Invoke("Synchronize", new object[] {
+                        AVersion,
+                        ADevice,
+                        AUserName,
+                        APassword,
+                        ATableSchemaVersion,
+                        AInboundDataSet,
+                        AOutboundDataSet,
+                        AAlertMessage,
+                        AAlertButtonType,
+                        AFirstSync,
+                        ADemoDataInit,
+                        ADemoMode,
+                        AModules,
+                        AButtonLabels,
+                        AReserved1,
+                        AReserved2});
+            AOutboundDataSet = ((System.Data.DataSet)(results[1]));
+            AAlertMessage = ((string)(results[2]));
+            AAlertButtonType = ((string)(results[3]));
+            AButtonLabels = ((string)(results[4]));
+            return ((int)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/GetAuthenticationMethod", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public string GetAuthenticationMethod() {
+            object[] results = this.Invoke("GetAuthenticationMethod", new object[0]);
+            return ((string)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/LanguageReplaceString", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        public void LanguageReplaceString(string AUserName, ref System.Data.DataSet ALanguageResource) {
+            object[] results = this.Invoke("LanguageReplaceString", new object[] {
+                        AUserName,
+                        ALanguageResource});
+            ALanguageResource = ((System.Data.DataSet)(results[0]));
+        }
+
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("http://tempuri.org/GetAttachment", RequestNamespace="http://tempuri.org/", ResponseNamespace="http://tempuri.org/", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        [return: System.Xml.Serialization.XmlElementAttribute(DataType="base64Binary")]
+        public byte[] GetAttachment(string APELDELINCompanyKey, string AValue) {
+            object[] results = this.Invoke("GetAttachment", new object[] {
+                        APELDELINCompanyKey,
+                        AValue});
+            return ((byte[])(results[0]));
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    public enum CProvisioningReturnCodes {
+
+        /// <remarks/>
+        Success = 0,
+
+        /// <remarks/>
+        InvalidCredentials = 1,
+
+        /// <remarks/>
+        SyncUserAccountIdMissing = 2,
+
+        /// <remarks/>
+        InvalidCredentialsSyncLimit = 3,
+
+        /// <remarks/>
+        UserAccountSyncLimit = 4,
+
+        /// <remarks/>
+        MissingTableSchemaVersion = 5,
+
+        /// <remarks/>
+        UpdateCompany = 6,
+
+        /// <remarks/>
+        OnlyCheckModuleError = 7,
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class ApprovalSyncCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal ApprovalSyncCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class GetAttachmentCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal GetAttachmentCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class SearchCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal SearchCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class SynchronizeCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal SynchronizeCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class GetAuthenticationMethodCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal GetAuthenticationMethodCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.8.4084.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public partial class LanguageReplaceStringCompletedEventArgs : System.ComponentModel.AsyncCompletedEventArgs {
+
+        internal LanguageReplaceStringCompletedEventArgs(System.Exception exception, bool cancelled, object userState) :
+                base(exception, cancelled, userState) {
+        }
+    }
 }

@@ -1,0 +1,11 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="Download.aspx.cs" Inherits="WPMobileProxy.Download" %>
+<!DOCTYPE html>
+<html>
+<head runat="server">
+    <title>Download</title>
+</head>
+<body>
+    <form id="form1" runat="server">
+    </form>
+</body>
+</html>

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="LoginSuccess.aspx.cs" Inherits="WPMobileProxy.LoginSuccess" %><%= ResponseJson %>
