@@ -256,15 +256,16 @@ namespace WPMobileProxy
             List<OTGSyncCommand> lResult = new List<OTGSyncCommand>();
             if (ADevice == "xxxxxxxxxx")
             {
-                if (Context.Request.Cookies.Get("UUID") == null)
+                HttpCookie lDeviceCookie = Context.Request.Cookies.Get("UUID");
+                if (lDeviceCookie == null)
                 {
-                    HttpCookie lDeviceCookie = new HttpCookie("UUID", Context.Request.UserHostAddress + "-" + DateTime.Now.ToString("yyyyMMdd-HH:mm:ss"));
+                    lDeviceCookie = new HttpCookie("UUID", Context.Request.UserHostAddress + "-" + DateTime.Now.ToString("yyyyMMdd-HH:mm:ss"));
                     lDeviceCookie.Expires = DateTime.MaxValue;
                     Context.Response.Cookies.Set(lDeviceCookie);
                 }
-                // This reads the request cookies, not the response. On the very call that created
-                // the cookie, the Get returns a new cookie from the collection, so Value is null.
-                ADevice = Context.Request.Cookies.Get("UUID").Value;
+                // On the very call that creates the cookie, the request has none: the new cookie's
+                // value is this call's device ID.
+                ADevice = lDeviceCookie.Value;
             }
 
             // AVersion must have at least three dot-separated integers, such as "15.1.3". Fewer
@@ -847,8 +848,8 @@ namespace WPMobileProxy
         }
         /// <summary>
         /// Expects a dictionary of table name to an array of row dictionaries, as the script
-        /// serializer produces; other shapes fail the casts. Columns are untyped, and their names
-        /// come from the first row.
+        /// serializer produces (an object[] here, an ArrayList under Mono); other shapes fail the
+        /// casts. Columns are untyped, and their names come from the first row.
         /// </summary>
         public DataSet GetDateSetFromObject(object AObjectDataSet, string AVersion, string ADevice, string AUserName, string ATableSchemaVersion, string AConnectionServerID)
         {
@@ -878,7 +879,7 @@ namespace WPMobileProxy
                     if (localStreamWriter != null) localStreamWriter.WriteLine("Add Table:" + lPair.Key);
                     bool lFirstRow = true;
                     int lRow = 0;
-                    foreach (object lObj in (object[])lPair.Value)
+                    foreach (object lObj in (System.Collections.IEnumerable)lPair.Value)
                     {
                         if (lFirstRow)
                         {
