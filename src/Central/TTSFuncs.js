@@ -1,0 +1,2 @@
+function TTS_Speak(AText) {
+}

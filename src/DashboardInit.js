@@ -1,0 +1,2 @@
+function Index_DashboardInit(AData, AReload) {
+}
