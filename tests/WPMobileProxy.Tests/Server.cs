@@ -54,6 +54,51 @@ namespace WPMobileProxy.Tests
             }
         }
 
+        /// <summary>
+        /// What the started program has printed so far.
+        /// </summary>
+        public string Output
+        {
+            get { lock (FOutput) return FOutput.ToString(); }
+        }
+
+        /// <summary>
+        /// Runs AAction with the back office's Web.config set to AMethod, and puts it back after.
+        /// </summary>
+        public static void WithAuthenticationMethod(string AMethod, Action AAction)
+        {
+            string lConfig = Path.Combine(Root, "stubs", "BackOffice", "Web.config");
+            string lOriginal = File.ReadAllText(lConfig);
+            try
+            {
+                File.WriteAllText(lConfig, lOriginal.Replace("value=\"Forms\"", "value=\"" + AMethod + "\""));
+                WaitForAuthenticationMethod(AMethod);
+                AAction();
+            }
+            finally
+            {
+                File.WriteAllText(lConfig, lOriginal);
+                WaitForAuthenticationMethod("Forms");
+            }
+        }
+
+        private static void WaitForAuthenticationMethod(string AMethod)
+        {
+            // The back office restarts on the change, and may fail a call meanwhile.
+            for (int lTry = 0; ; lTry++)
+            {
+                try
+                {
+                    if ((string)Call("GetAuthenticationMethod", new { })["success"] == AMethod) return;
+                }
+                catch (Exception) when (lTry < 60)
+                {
+                }
+                Assert.True(lTry < 60, "the back office did not take " + AMethod);
+                Thread.Sleep(500);
+            }
+        }
+
         public void Dispose()
         {
             if (!FProcess.HasExited)
@@ -94,6 +139,11 @@ namespace WPMobileProxy.Tests
         /// </summary>
         public static JToken Call(string AMethod, object ABody, CookieContainer ACookies = null)
         {
+            return JObject.Parse(ReadText(Post(AMethod, ABody, ACookies)))["d"];
+        }
+
+        public static HttpWebResponse Post(string AMethod, object ABody, CookieContainer ACookies)
+        {
             HttpWebRequest lRequest = (HttpWebRequest)WebRequest.Create(BaseUrl + "WPMobileProxy/Security.asmx/" + AMethod);
             lRequest.Method = "POST";
             lRequest.ContentType = "application/json; charset=utf-8";
@@ -106,7 +156,7 @@ namespace WPMobileProxy.Tests
             }
             try
             {
-                return JObject.Parse(ReadText((HttpWebResponse)lRequest.GetResponse()))["d"];
+                return (HttpWebResponse)lRequest.GetResponse();
             }
             catch (WebException lError) when (lError.Response != null)
             {
