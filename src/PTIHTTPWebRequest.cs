@@ -199,7 +199,7 @@ namespace WPMobileProxy
 
     public void AddQuerystringValue(String AFieldName, String AValue)
     {
-      this.oFormFields.Add(AFieldName, AValue);
+      this.oQuerystringFields.Add(AFieldName, AValue);
     }
 
     public void AddCookie(String AName, String AValue)
@@ -248,7 +248,7 @@ namespace WPMobileProxy
 
       HttpWebRequest xRequest = null;
 
-        xRequest = (HttpWebRequest)System.Net.WebRequest.Create(URL);
+        xRequest = (HttpWebRequest)System.Net.WebRequest.Create(RequestURL);
 
       xRequest.Method = strMethod;
         xRequest.KeepAlive = true;
