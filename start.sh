@@ -8,7 +8,7 @@ RUN="$(mktemp -d /tmp/wpmobileproxy.XXXXXX)"
 # The code builds paths with backslashes (\Central\XML\...).
 export MONO_IOMAP=all
 
-dotnet build "$ROOT/src/WPMobileProxy.csproj" -nologo -v quiet
+dotnet build "$ROOT/src/WPMobileProxy.csproj" -nologo -v quiet -nodeReuse:false
 
 mkdir -p "$RUN/temp"
 cat > "$RUN/nginx.conf" <<CONF
