@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -39,7 +40,7 @@ namespace WPMobileProxy.Tests
             {
                 try
                 {
-                    Get("WPMobileProxy/LoginSuccess.aspx", null);
+                    Get("WPMobileProxy/LoginSuccess.aspx", null).Close();
                     return;
                 }
                 catch (WebException) when (DateTime.Now < lUntil && !FProcess.HasExited)
@@ -63,36 +64,51 @@ namespace WPMobileProxy.Tests
         }
 
         /// <summary>
-        /// Runs AAction with the back office's Web.config set to AMethod, and puts it back after.
+        /// Runs AAction with the back office's Web.config set to AMethod, and sets it back to Forms after.
         /// </summary>
         public static void WithAuthenticationMethod(string AMethod, Action AAction)
         {
             string lConfig = Path.Combine(Root, "stubs", "BackOffice", "Web.config");
-            string lOriginal = File.ReadAllText(lConfig);
             try
             {
-                File.WriteAllText(lConfig, lOriginal.Replace("value=\"Forms\"", "value=\"" + AMethod + "\""));
+                WriteAuthenticationMethod(lConfig, AMethod);
                 WaitForAuthenticationMethod(AMethod);
                 AAction();
             }
             finally
             {
-                File.WriteAllText(lConfig, lOriginal);
+                WriteAuthenticationMethod(lConfig, "Forms");
                 WaitForAuthenticationMethod("Forms");
             }
         }
 
+        /// <summary>
+        /// Replaces the file in one step, so the back office never reads it half written.
+        /// </summary>
+        private static void WriteAuthenticationMethod(string AFileName, string AMethod)
+        {
+            File.WriteAllText(AFileName + ".new", Regex.Replace(File.ReadAllText(AFileName), "(\"AuthenticationMethod\" value=\")[^\"]*", "${1}" + AMethod));
+            File.Replace(AFileName + ".new", AFileName, null);
+        }
+
         private static void WaitForAuthenticationMethod(string AMethod)
         {
-            // The back office restarts on the change, and may fail a call meanwhile.
+            // The back office restarts on the change, and may lose a call meanwhile: it is asked
+            // directly, so that no call of the program's waits on a lost one.
             for (int lTry = 0; ; lTry++)
             {
                 try
                 {
-                    if ((string)Call("GetAuthenticationMethod", new { })["success"] == AMethod) return;
+                    HttpWebRequest lRequest = (HttpWebRequest)WebRequest.Create(BaseUrl + "BackOffice/OTG/OTGMain.asmx/GetAuthenticationMethod");
+                    lRequest.Method = "POST";
+                    lRequest.ContentLength = 0;
+                    lRequest.Timeout = 5000;
+                    if (ReadText((HttpWebResponse)lRequest.GetResponse()).Contains(">" + AMethod + "<")) return;
                 }
-                catch (Exception) when (lTry < 60)
+                catch (WebException lError) when (lTry < 60)
                 {
+                    // An unclosed response would hold one of the two connections to the server.
+                    if (lError.Response != null) lError.Response.Close();
                 }
                 Assert.True(lTry < 60, "the back office did not take " + AMethod);
                 Thread.Sleep(500);
