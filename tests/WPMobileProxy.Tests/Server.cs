@@ -43,8 +43,9 @@ namespace WPMobileProxy.Tests
                     Get("WPMobileProxy/LoginSuccess.aspx", null).Close();
                     return;
                 }
-                catch (WebException) when (DateTime.Now < lUntil && !FProcess.HasExited)
+                catch (WebException lError) when (DateTime.Now < lUntil && !FProcess.HasExited)
                 {
+                    if (lError.Response != null) lError.Response.Close();
                     Thread.Sleep(1000);
                 }
                 catch (WebException)
