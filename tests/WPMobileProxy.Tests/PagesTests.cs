@@ -1,4 +1,3 @@
-using System;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
