@@ -56,7 +56,7 @@ namespace WPMobileProxy
 
     public static string Encrypt(string clearText)
     {
-      return Encrypt(clearText, "PASSWORD");
+      return Encrypt(clearText, Central.OTGFuncs.ConfigReadKey("EncryptionPassword"));
     }
 
     public static string Encrypt(string clearText, string Password)
@@ -123,7 +123,7 @@ namespace WPMobileProxy
 
     public static string Decrypt(string cipherText)
     {
-      return Decrypt(cipherText, "PASSWORD");
+      return Decrypt(cipherText, Central.OTGFuncs.ConfigReadKey("EncryptionPassword"));
     }
 
     public static string Decrypt(string cipherText, string Password)

@@ -239,8 +239,7 @@ namespace WPMobileProxy
                   | SecurityProtocolType.Tls12;
           break;
         default:
-          System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
-         | SecurityProtocolType.Tls
+          System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
          | SecurityProtocolType.Tls11
          | SecurityProtocolType.Tls12;
           break;
@@ -263,7 +262,7 @@ namespace WPMobileProxy
         for (int i = 0; i < oCookies.Count; i++)
         {
           Cookie myCookie = new Cookie(oCookies.Keys[i], oCookies[i]);
-          myCookie.Domain = CookieDomain;
+          myCookie.Domain = CookieDomain.Length > 0 ? CookieDomain : xRequest.RequestUri.Host;
           myContainer.Add(myCookie);
     }
         xRequest.CookieContainer = myContainer;
@@ -307,6 +306,7 @@ namespace WPMobileProxy
       }
       catch (WebException we)
       {
+        if (we.Response == null) throw;
         using (Stream getStream = we.Response.GetResponseStream())
         using (StreamReader sReader = new StreamReader(getStream))
         {

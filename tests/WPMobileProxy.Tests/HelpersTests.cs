@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web;
@@ -26,6 +27,23 @@ namespace WPMobileProxy.Tests
             lRequest.AddQuerystringValue("FileName", "my contract & co.txt");
             Assert.Equal("contract of Fabrikam\n", lRequest.GetResponse(false));
             Assert.Equal("attachment;filename=\"my contract & co.txt\"", lRequest.Response.Headers["content-disposition"]);
+            // The default protocol setting leaves SSL 3 off.
+            Assert.Equal((SecurityProtocolType)0, ServicePointManager.SecurityProtocol & SecurityProtocolType.Ssl3);
+        }
+
+        [Fact]
+        public void GetSendsTheCookiesWithoutACookieDomain()
+        {
+            PTIHTTPWebRequest lRequest = new PTIHTTPWebRequest(Server.BaseUrl + "WPMobileProxy/LoginSuccess.aspx", "GET");
+            lRequest.AddCookie("First", "one");
+            Assert.Contains("{\"Name\":\"First\",\"Value\":\"one\"", lRequest.GetResponse(false));
+        }
+
+        [Fact]
+        public void ANetworkFailureThrowsItsWebException()
+        {
+            PTIHTTPWebRequest lRequest = new PTIHTTPWebRequest("http://127.0.0.1:1/", "GET");
+            Assert.Equal(WebExceptionStatus.ConnectFailure, Assert.Throws<WebException>(() => lRequest.GetResponse(false)).Status);
         }
 
         [Fact]
@@ -48,6 +66,8 @@ namespace WPMobileProxy.Tests
             Assert.NotEqual(lClear, lCipher);
             Assert.Equal(lClear, PELDELINEncryption.Decrypt(lCipher, "pass phrase"));
             Assert.Equal(lClear, PELDELINEncryption.Decrypt(PELDELINEncryption.Encrypt(lClear)));
+            // Without a password, the key comes from the EncryptionPassword setting (App.config).
+            Assert.Equal(PELDELINEncryption.Encrypt(lClear, "test pass phrase"), PELDELINEncryption.Encrypt(lClear));
 
             byte[] lBytes = { 0, 1, 2, 250, 251, 252, 253, 254, 255 };
             Assert.Equal(lBytes, PELDELINEncryption.Decrypt(PELDELINEncryption.Encrypt(lBytes, "pass phrase"), "pass phrase"));
