@@ -24,7 +24,7 @@ namespace WPMobileProxy
         protected void Page_Load(object sender, EventArgs e)
         {
             ClaimsPrincipal claimPrincipal = (Thread.CurrentPrincipal as ClaimsPrincipal);
-            if (claimPrincipal != null)
+            if (claimPrincipal != null && claimPrincipal.Identity.IsAuthenticated)
             {
                 LoginStatus = "success";
                 UserName = claimPrincipal.Identity.Name;

@@ -8,13 +8,13 @@ namespace WPMobileProxy.Tests
     public class PagesTests
     {
         [Fact]
-        public void LoginSuccessAnswersWithStatusAndEachCookie()
+        public void LoginSuccessAnswersFailedWhenAnonymousWithEachCookie()
         {
             CookieContainer lCookies = new CookieContainer();
             lCookies.Add(new Cookie("First", "one", "/", "127.0.0.1"));
             lCookies.Add(new Cookie("Second", "two", "/", "127.0.0.1"));
             JObject lJson = JObject.Parse(Server.ReadText(Server.Get("WPMobileProxy/LoginSuccess.aspx", lCookies)));
-            Assert.False(string.IsNullOrEmpty((string)lJson["LoginStatus"]));
+            Assert.Equal("failed", (string)lJson["LoginStatus"]);
             Assert.Equal("one", (string)lJson.SelectToken("Cookies[?(@.Name=='First')].Value"));
             Assert.Equal("two", (string)lJson.SelectToken("Cookies[?(@.Name=='Second')].Value"));
         }
