@@ -12,7 +12,7 @@ namespace WPMobileProxy
             Security xSecurity = new Security();
             xSecurity.InitOTGMain();
             if(string.IsNullOrWhiteSpace(Request.QueryString["ContentType"]))
-                Response.ContentType = "jpg";
+                Response.ContentType = "image/jpeg";
             else
             {
                 Response.ContentType = Request.QueryString["ContentType"];

@@ -109,13 +109,14 @@ namespace WPMobileProxy
         /// Releases the proxy once and clears the field, so a later InitOTGMain would build a new
         /// one.
         /// </summary>
-        protected virtual void Dispose(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing && FOTGMain != null)
             {
                 FOTGMain.Dispose();
                 FOTGMain = null;
             }
+            base.Dispose(disposing);
         }
 
         /// <summary>
@@ -377,7 +378,7 @@ namespace WPMobileProxy
             {
                 lResult.Add(new OTGSyncCommand("SQLU", "UPDATE WMSetting SET ConnectionSuccessful = 0"));
                 lResult.Add(new OTGSyncCommand("JSG", "$.wp.WMSettingVM.ConnectionSuccessful=0;$.wp.WMSettingVM.LastSync=0;"));
-                lResult.Add(new OTGSyncCommand("JST", "peldelinAlert('" + lAlertMessage + "','',function (){document.getElementById('txtWMConnect_ConnectUserName').focus();});"));
+                lResult.Add(new OTGSyncCommand("JST", "peldelinAlert('" + HttpUtility.JavaScriptStringEncode(lAlertMessage) + "','',function (){document.getElementById('txtWMConnect_ConnectUserName').focus();});"));
             }
             else
             {
@@ -386,7 +387,7 @@ namespace WPMobileProxy
                 // with version "0" skips it.
                 if ((((lRetCode == (int)OTG.CProvisioningReturnCodes.MissingTableSchemaVersion) && (ATableSchemaVersion != "0")) || (lRetCode == (int)OTG.CProvisioningReturnCodes.UpdateCompany)) || lDoDemoDataInit)
                 {
-                    lResult.Add(new OTGSyncCommand("JST", "peldelinConfirm('" + lAlertMessage + "', 'Confirm', function(aButton){if(aButton==2){peldelinProgressShow('Synchronizing Data...');setTimeout(function(){Index_JSStack_Run(AOnSuccess);}, 50);}},'" + lAlertButtonType + "');"));
+                    lResult.Add(new OTGSyncCommand("JST", "peldelinConfirm('" + HttpUtility.JavaScriptStringEncode(lAlertMessage) + "', 'Confirm', function(aButton){if(aButton==2){peldelinProgressShow('Synchronizing Data...');setTimeout(function(){Index_JSStack_Run(AOnSuccess);}, 50);}},'" + lAlertButtonType + "');"));
                 }
                 OTGSchemaFuncs lSchemaFuncs = new OTGSchemaFuncs();
                 string lSchemaVersion = lSchemaFuncs.GetCurrentSchemaVersion();
@@ -533,11 +534,11 @@ namespace WPMobileProxy
                     // schema versions as strings.
                     if ((OTGFuncs.ConfigReadKeyAsBool("ResetAppOnSync") && (AAutoSync == "0")) || (OTGFuncs.ConfigReadKey("OTGVersion") != AOTGVersion) || lDoDemoDataInit || ATableSchemaVersion != lSchemaVersion)
                     {
-                        lResult.Add(new OTGSyncCommand("JST", "Index_SyncConfirm('" + lButtonLabels + "',function(){Index_UpdateLastSync(function(){window.location.replace('index.html');});});"));
+                        lResult.Add(new OTGSyncCommand("JST", "Index_SyncConfirm('" + HttpUtility.JavaScriptStringEncode(lButtonLabels) + "',function(){Index_UpdateLastSync(function(){window.location.replace('index.html');});});"));
                     }
                     else
                     {
-                        lResult.Add(new OTGSyncCommand("JST", "Index_SyncConfirm('" + lButtonLabels + "',function(){Index_UpdateLastSync(function(){if(AOnSuccess){AOnSuccess();} else Index_DashboardInit(null, true)});});"));
+                        lResult.Add(new OTGSyncCommand("JST", "Index_SyncConfirm('" + HttpUtility.JavaScriptStringEncode(lButtonLabels) + "',function(){Index_UpdateLastSync(function(){if(AOnSuccess){AOnSuccess();} else Index_DashboardInit(null, true)});});"));
                     }
                 }
             }
@@ -617,9 +618,10 @@ namespace WPMobileProxy
         {
             string lRet = File.ReadAllText(HttpContext.Current.Request.MapPath(HttpContext.Current.Request.ApplicationPath) + "\\" + AFileName);
             lRet = ProcessDirectives(lRet, ALicenseAttr);
-            // Removes // comments only where a line ends in CRLF. It then joins all lines and
-            // doubles backslashes so the text can sit inside a quoted literal.
-            lRet = Regex.Replace(lRet, @"\/\/.*\r\n", "").Replace("\r\n", "").Replace("\r", "").Replace("\n", "").Replace("\\", "\\\\");
+            // Removes // comments only where a line ends in CRLF, but not the // after the colon
+            // of an absolute URL. It then joins all lines and doubles backslashes so the text can
+            // sit inside a quoted literal.
+            lRet = Regex.Replace(lRet, @"(?<!:)\/\/.*\r\n", "").Replace("\r\n", "").Replace("\r", "").Replace("\n", "").Replace("\\", "\\\\");
             if (AEscapeApostrophe)
             {
                 lRet = lRet.Replace("'", "''");

@@ -117,7 +117,7 @@ namespace WPMobileProxy.Tests
             lStored = File.ReadAllBytes(Path.Combine(Server.Root, "stubs", "BackOffice", "App_Data", "Attachments", "1", "receipt1.jpg"));
             using (HttpWebResponse lResponse = Server.Get("WPMobileProxy/Download.aspx?PELDELINCompanyKey=1&Value=receipt1.jpg", null))
             {
-                Assert.Equal("jpg", lResponse.ContentType);
+                Assert.Equal("image/jpeg", lResponse.ContentType);
                 Assert.Null(lResponse.Headers["content-disposition"]);
                 Assert.Equal(lStored, new BinaryReader(lResponse.GetResponseStream()).ReadBytes(1000));
             }
