@@ -208,7 +208,7 @@ namespace WPMobileProxy
 
             if (AInboundData != null)
             {
-                lInboundDataset = GetDateSetFromObject(AInboundData, AVersion, ADevice, AUserName, ATableSchemaVersion, AConnectionServerID);
+                lInboundDataset = GetDataSetFromObject(AInboundData, AVersion, ADevice, AUserName, ATableSchemaVersion, AConnectionServerID);
             }
             else
             {
@@ -295,7 +295,7 @@ namespace WPMobileProxy
             DataSet lInboundDataset;
             if (!lDoDemoDataInit)
             {
-                lInboundDataset = GetDateSetFromObject(AInboundData, AVersion, ADevice, AUserName, ATableSchemaVersion, AConnectionServerID);
+                lInboundDataset = GetDataSetFromObject(AInboundData, AVersion, ADevice, AUserName, ATableSchemaVersion, AConnectionServerID);
                 foreach (DataTable lTable in lInboundDataset.Tables)
                 {
                     if (lTable.TableName != "WMCompany" && lTable.Rows.Count > 0)
@@ -853,7 +853,7 @@ namespace WPMobileProxy
         /// serializer produces (an object[] here, an ArrayList under Mono); other shapes fail the
         /// casts. Columns are untyped, and their names come from the first row.
         /// </summary>
-        public DataSet GetDateSetFromObject(object AObjectDataSet, string AVersion, string ADevice, string AUserName, string ATableSchemaVersion, string AConnectionServerID)
+        public DataSet GetDataSetFromObject(object AObjectDataSet, string AVersion, string ADevice, string AUserName, string ATableSchemaVersion, string AConnectionServerID)
         {
             StreamWriter localStreamWriter = null;
             if (OTGFuncs.ConfigReadKeyAsBool("Debug"))

@@ -215,7 +215,7 @@ namespace WPMobileProxy.Tests
             Dictionary<string, object> lRow = new Dictionary<string, object> { ["Key"] = "1" };
             foreach (object lRows in new object[] { new object[] { lRow }, new ArrayList { lRow } })
             {
-                DataSet lDataSet = new Security().GetDateSetFromObject(new Dictionary<string, object> { ["WMCompany"] = lRows }, "15.1.3", "d", "u", "3", "s");
+                DataSet lDataSet = new Security().GetDataSetFromObject(new Dictionary<string, object> { ["WMCompany"] = lRows }, "15.1.3", "d", "u", "3", "s");
                 Assert.Equal("1", lDataSet.Tables["WMCompany"].Rows[0]["Key"]);
             }
         }
