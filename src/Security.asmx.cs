@@ -226,11 +226,11 @@ namespace WPMobileProxy
 
             // If the inbound data already holds a table named "MAIN", this Add throws a
             // duplicate-name exception.
-            DataTable lMainTable2 = lInboundDataset.Tables.Add("MAIN");
-            lMainTable2.Columns.Add("RQName");
-            DataRow lMainRow2 = lMainTable2.NewRow();
-            lMainRow2["RQName"] = ARQName;
-            lMainTable2.Rows.Add(lMainRow2);
+            DataTable lMainTable = lInboundDataset.Tables.Add("MAIN");
+            lMainTable.Columns.Add("RQName");
+            DataRow lMainRow = lMainTable.NewRow();
+            lMainRow["RQName"] = ARQName;
+            lMainTable.Rows.Add(lMainRow);
 
             InitOTGMain();
             FOTGMain.ApprovalSync(AVersion, ADevice, AUserName, APassword, ATableSchemaVersion, AConnectionServerID, ref lInboundDataset, ACompanyDB, AType, AKey);
