@@ -60,15 +60,14 @@ namespace WPMobileProxy
                 String lWorkPlaceADUserName = OTGFuncs.ConfigReadKey("WorkPlaceADUserName");
                 String lWorkPlaceADPassword = OTGFuncs.ConfigReadKey("WorkPlaceADPassword");
                 String lWorkPlaceADDomain = OTGFuncs.ConfigReadKey("WorkPlaceADDomain");
-                CookieContainer aCook = new CookieContainer();
+                CookieContainer lCookieContainer = new CookieContainer();
                 // Copies every incoming request cookie onto the proxy, so the back-office call
                 // carries the same session. Each cookie is scoped to this request's host name.
                 foreach (string lKey in Context.Request.Cookies.AllKeys)
                 {
-                    aCook.Add(new Cookie(lKey, Context.Request.Cookies[lKey].Value, Context.Request.Cookies[lKey].Path, Context.Request.Url.Host));
+                    lCookieContainer.Add(new Cookie(lKey, Context.Request.Cookies[lKey].Value, Context.Request.Cookies[lKey].Path, Context.Request.Url.Host));
                 }
-                System.Net.NetworkCredential lNetworkCred;
-                FOTGMain.CookieContainer = aCook;
+                FOTGMain.CookieContainer = lCookieContainer;
                 // The language table is created here, so the first call must happen before
                 // GetUIFromDisk indexes Tables[0].
                 DataTable lResourceTbl = FLanguageResource.Tables.Add("MAIN");
@@ -78,12 +77,11 @@ namespace WPMobileProxy
                 // empty user name leaves the proxy's default credentials in place.
                 if (lWorkPlaceADUserName.Length > 0)
                 {
-                    lNetworkCred = new System.Net.NetworkCredential(lWorkPlaceADUserName, lWorkPlaceADPassword, lWorkPlaceADDomain);
-                    FOTGMain.Credentials = lNetworkCred;
+                    FOTGMain.Credentials = new System.Net.NetworkCredential(lWorkPlaceADUserName, lWorkPlaceADPassword, lWorkPlaceADDomain);
                 }
-                // A timeout of -1 makes the proxy wait without limit. A full provisioning sync can
-                // take a long time.
-                FOTGMain.Timeout = -1; // No Timeout
+                // An infinite timeout makes the proxy wait without limit. A full provisioning sync
+                // can take a long time.
+                FOTGMain.Timeout = System.Threading.Timeout.Infinite;
             }
         }
 
