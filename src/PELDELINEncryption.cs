@@ -50,8 +50,7 @@ namespace WPMobileProxy
       CryptoStream cs = new CryptoStream(ms, alg.CreateEncryptor(), CryptoStreamMode.Write);
       cs.Write(clearData, 0, clearData.Length);
       cs.Close();
-      byte[] encryptedData = ms.ToArray();
-      return encryptedData;
+      return ms.ToArray();
     }
 
     public static string Encrypt(string clearText)
@@ -132,8 +131,7 @@ namespace WPMobileProxy
       byte[] cipherBytes = Convert.FromBase64String(cipherText);
       PasswordDeriveBytes pdb = new PasswordDeriveBytes(Password,
            new byte[] { 0x53, 0x61, 0x6c, 0x74, 0x50, 0x6c, 0x61, 0x63, 0x65, 0x68, 0x6f, 0x6c, 0x64 });
-      byte[] clearBytes;
-      clearBytes = Decrypt(cipherBytes, pdb.GetBytes(32), pdb.GetBytes(16));
+      byte[] clearBytes = Decrypt(cipherBytes, pdb.GetBytes(32), pdb.GetBytes(16));
       return System.Text.Encoding.Unicode.GetString(clearBytes);
     }
 

@@ -245,9 +245,7 @@ namespace WPMobileProxy
           break;
       }
 
-      HttpWebRequest xRequest = null;
-
-        xRequest = (HttpWebRequest)System.Net.WebRequest.Create(RequestURL);
+      HttpWebRequest xRequest = (HttpWebRequest)System.Net.WebRequest.Create(RequestURL);
 
       xRequest.Method = strMethod;
         xRequest.KeepAlive = true;

@@ -151,9 +151,7 @@ namespace WPMobileProxy
         public List<OTGSearchResult> Search(string AVersion, string ADevice, string AUserName, string APassword, string ATableSchemaVersion, string AConnectionServerID, string AZoomID, string ASearchValue, string AInboundRecord)
         {
             JavaScriptSerializer lSerializer = new JavaScriptSerializer();
-            Dictionary<string, string> lDeserializedJson = new Dictionary<string, string>();
-
-            lDeserializedJson = lSerializer.Deserialize<Dictionary<string, string>>(AInboundRecord);
+            Dictionary<string, string> lDeserializedJson = lSerializer.Deserialize<Dictionary<string, string>>(AInboundRecord);
             DataSet lInboundDataset = new DataSet();
             DataTable lMainTable = lInboundDataset.Tables.Add("MAIN");
             foreach (string lKey in lDeserializedJson.Keys)
@@ -729,8 +727,7 @@ namespace WPMobileProxy
                 AFile = AFile.Remove(lOffset, lStart + 4 - lOffset);
                 lStart = lOffset;
 
-                int lEnd = lStart;
-                lEnd = AFile.IndexOf("}", lStart);
+                int lEnd = AFile.IndexOf("}", lStart);
                 if (lEnd > -1)
                 {
                     lFeatures = AFile.Substring(lStart, lEnd - lStart).Trim();

@@ -145,13 +145,9 @@ namespace WPMobileProxy.Central
         public  string GetCurrentSchemaVersion ()
         {
 
-            string lRes;
-
             // Returned as the raw text of the attribute. GetSchemaUpgrades expects this to be an
             // integer string.
-            lRes = FSchemaXml.SelectSingleNode("MobileSchema").Attributes["Version"].Value;
-
-            return lRes;
+            return FSchemaXml.SelectSingleNode("MobileSchema").Attributes["Version"].Value;
         }
 
         /// <summary>
