@@ -179,9 +179,9 @@ namespace WPMobileProxy.Central
                         else if (lXmlTableNode.Attributes["UpgradeType"].Value == "Update")
                         {
                             XmlNodeList lXMLUpdateList = lXmlTableNode.SelectNodes("Update");
-                            foreach (XmlNode lXMLField in lXMLUpdateList)
+                            foreach (XmlNode lXMLUpdate in lXMLUpdateList)
                             {
-                                AOTGSyncCommand.Add(new WPMobileProxy.OTGSyncCommand("SQLU", lXMLField.InnerText));
+                                AOTGSyncCommand.Add(new WPMobileProxy.OTGSyncCommand("SQLU", lXMLUpdate.InnerText));
 							}
                         }
                         else if (lXmlTableNode.Attributes["UpgradeType"].Value == "Field"
